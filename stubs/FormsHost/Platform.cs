@@ -32,18 +32,6 @@ namespace FormsHost
             }
         }
 
-        public override void Send(SendOrPostCallback callback, object state)
-        {
-            if (OnMainThread)
-            {
-                callback(state);
-                return;
-            }
-            using var done = new ManualResetEventSlim();
-            Post(_ => { try { callback(state); } finally { done.Set(); } }, null);
-            done.Wait();
-        }
-
         public override SynchronizationContext CreateCopy() => this;
 
         public void Post(Action action) => Post(_ => action(), null);

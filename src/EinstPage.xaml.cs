@@ -158,6 +158,8 @@ namespace ble
                     case "6":
                     case "7":
                     case "8":
+                    case "9":
+                    case "0":
                         SBAU += c.ToString(); //neue Variable soll bestehen bleiben, s.u.
                         break;
                 }

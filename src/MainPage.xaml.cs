@@ -284,7 +284,8 @@ namespace ble
 
                 try
                 {
-                    adapter.DeviceDiscovered += async (s, a) =>
+                    // The handler is attached once, on the first try; later tries only scan again.
+                    if (scanversuche == 1) adapter.DeviceDiscovered += async (s, a) =>
                     {
                         lblBalken1.Text = "Waage wird gesucht ...";
 
@@ -387,6 +388,7 @@ namespace ble
 
                 // The handler is attached before updates start so that the first notification is
                 // not lost.
+                device1.ValueUpdated -= UpdatingValue1;
                 device1.ValueUpdated += UpdatingValue1;
                 await device1.StartUpdatesAsync();
 
@@ -424,6 +426,7 @@ namespace ble
                 Characteristics2 = (IList<ICharacteristic>)characteristics2;
                 var device2 = Characteristics2[0];
 
+                device2.ValueUpdated -= UpdatingValue2;
                 device2.ValueUpdated += UpdatingValue2;
                 await device2.StartUpdatesAsync();
 
@@ -445,7 +448,7 @@ namespace ble
         }
 
 
-        void gewichtanfordern2()
+        async void gewichtanfordern2()
         {
             if (Nullsetzen_Aktiv == false && Kalibrieren_Aktiv==false)
             {
@@ -456,7 +459,7 @@ namespace ble
                 try
                 {
                     Balken2_GewichtStatus = 0;
-                    Characteristics2[0].WriteAsync(data);
+                    await Characteristics2[0].WriteAsync(data);
                 }
                 catch (Exception ex)
                 {
@@ -465,7 +468,7 @@ namespace ble
             }
         }
 
-        void gewichtanfordern1()
+        async void gewichtanfordern1()
         {
             if (Nullsetzen_Aktiv == false && Kalibrieren_Aktiv == false)
             {
@@ -474,7 +477,7 @@ namespace ble
                 try
                 {
                     Balken1_GewichtStatus = 0;
-                    Characteristics1[0].WriteAsync(data);
+                    await Characteristics1[0].WriteAsync(data);
                 }
                 catch (Exception ex)
                 {
@@ -508,7 +511,8 @@ namespace ble
                 // Any notification, even one that doesn't parse, drops the state to 3. The next
                 // tick raises it to 4 and restarts the timeout clock.
                 Balken1_Status = 3;
-                if (Balken1_Bufferstring.Contains("W") && Balken1_Bufferstring.Contains("V") && Balken1_Bufferstring.Contains("."))
+                if (Balken1_Bufferstring.Contains("W") && Balken1_Bufferstring.Contains("V") && Balken1_Bufferstring.Contains(".")
+                    && Balken1_Bufferstring.IndexOf("W") < Balken1_Bufferstring.IndexOf(".") && Balken1_Bufferstring.IndexOf(".") < Balken1_Bufferstring.IndexOf("V") && Balken1_Bufferstring.IndexOf("V") < Balken1_Bufferstring.Length - 1)
                 {
                     int startpoint = Balken1_Bufferstring.IndexOf("W");
                     int endpoint = Balken1_Bufferstring.IndexOf("V");
@@ -516,8 +520,9 @@ namespace ble
 
                     // The weight is the text between W and the point plus the digits between the
                     // point and V, so the point is dropped. Example: "W123.4V3" gives "1234",
-                    // which is 123.4 kg after dividing by 10. A leading minus stays in. W must
-                    // come before the point and the point before V, or Substring throws.
+                    // which is 123.4 kg after dividing by 10. A leading minus stays in. The
+                    // condition above passes only W before the point, the point before V and a
+                    // character after V, so a message split over notifications is passed over.
                     Balken1_Gewichtstring = Balken1_Bufferstring.Substring(startpoint + 1, iIndex - startpoint - 1) + Balken1_Bufferstring.Substring(iIndex + 1, endpoint - iIndex - 1);
 
                     if (Nullsetzen_Aktiv == false  && Kalibrieren_Aktiv == false)
@@ -547,7 +552,7 @@ namespace ble
                     lblGewicht1.Text = String.Format("{0:0.0}", Balken1_Gewicht);
 
                     // The battery icon comes from the single character right after V, so "V3"
-                    // selects Batt3.png. This needs at least one character after V.
+                    // selects Batt3.png.
                     imgBatt1.Source = "Batt" + Balken1_Bufferstring.Substring(endpoint + 1, 1) + ".png";
 
                     Balken1_Status = 5;
@@ -577,7 +582,8 @@ namespace ble
 
                 Balken2_Status = 3;
 
-                if (Balken2_Bufferstring.Contains("W") && Balken2_Bufferstring.Contains("V") && Balken2_Bufferstring.Contains("."))
+                if (Balken2_Bufferstring.Contains("W") && Balken2_Bufferstring.Contains("V") && Balken2_Bufferstring.Contains(".")
+                    && Balken2_Bufferstring.IndexOf("W") < Balken2_Bufferstring.IndexOf(".") && Balken2_Bufferstring.IndexOf(".") < Balken2_Bufferstring.IndexOf("V") && Balken2_Bufferstring.IndexOf("V") < Balken2_Bufferstring.Length - 1)
                 {
                     int startpoint = Balken2_Bufferstring.IndexOf("W");
                     int endpoint = Balken2_Bufferstring.IndexOf("V");
@@ -846,7 +852,7 @@ namespace ble
                 try
                 {
                     Balken1_GewichtStatus = 1;
-                    Characteristics1[0].WriteAsync(data);
+                    await Characteristics1[0].WriteAsync(data);
 
                 }
                 catch (Exception ex)
@@ -867,7 +873,7 @@ namespace ble
 
         }
 
-        void nullstellen()
+        async void nullstellen()
         {
             String text = "$CLE#";
             byte[] data = Encoding.UTF8.GetBytes(text);
@@ -882,7 +888,7 @@ namespace ble
                 try
                 {
                     Balken1_GewichtStatus = 1;
-                    Characteristics1[0].WriteAsync(data);
+                    await Characteristics1[0].WriteAsync(data);
 
                 }
                 catch (Exception ex)
@@ -898,7 +904,7 @@ namespace ble
                 try
                 {
                     Balken2_GewichtStatus = 1;
-                    Characteristics2[0].WriteAsync(data);
+                    await Characteristics2[0].WriteAsync(data);
 
                 }
                 catch (Exception ex)

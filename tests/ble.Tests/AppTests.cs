@@ -45,6 +45,11 @@ namespace ble.Tests
             using var phone = new Phone(TwoBeams);
             phone.WaitFor("txtGewicht: 123\n", "lblGewicht: kg", "cmdNullsetzen: Nullsetzen.png\n", "cmdSummieren: Summe.png\n",
                 "imgStatus1: Status4.png", "lblGewicht1: 100.0", "imgBatt1: Batt3.png", "lblGewicht2: 23.4", "imgBatt2: Batt2.png");
+            // The first half of a message split over two notifications, and the tail of one before the next, are passed over.
+            phone.Notify("UpdatingValue1", "W100.0V");
+            phone.Notify("UpdatingValue2", "4V2W23.4V2");
+            phone.Beams("LEAP D 0000000001 90.0 3\nLEAP D 0000000002 23.4 2\n");
+            phone.WaitFor("txtGewicht: 113\n", "lblGewicht1: 90.0");
         }
 
         [Fact]

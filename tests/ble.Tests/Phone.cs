@@ -2,11 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using FormsHost;
+using Plugin.BLE.Abstractions.Contracts;
+using Plugin.BLE.Abstractions.EventArgs;
+using Xamarin.Forms;
 using Xamarin.Essentials;
 using Xunit;
 
@@ -64,6 +68,14 @@ namespace ble.Tests
             File.Move(file + ".new", file, true);
         }
 
+        // Hands a beam's notification to MainPage's handler for it, as the radio does.
+        public void Notify(string handler, string message)
+        {
+            var page = Application.Current.MainPage;
+            var args = new CharacteristicUpdatedEventArgs(new Notification { Value = Encoding.ASCII.GetBytes(message) });
+            page.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, args });
+        }
+
         public void Send(params string[] commands)
         {
             foreach (var command in commands)
@@ -105,6 +117,14 @@ namespace ble.Tests
                 Console.SetOut(console);
                 Directory.Delete(folder, true);
             }
+        }
+
+        class Notification : ICharacteristic
+        {
+            public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated { add { } remove { } }
+            public byte[] Value { get; set; }
+            public Task StartUpdatesAsync() => throw new NotSupportedException();
+            public Task<bool> WriteAsync(byte[] data) => throw new NotSupportedException();
         }
 
         class Keyboard : TextReader

@@ -384,13 +384,13 @@ namespace ble
                 // throw, and the catch block then returns to status 1 so the connect is retried.
                 var characteristics1 = await Services1[3].GetCharacteristicsAsync();
                 Characteristics1 = (IList<ICharacteristic>)characteristics1;
-                var device1 = Characteristics1[0];
+                var characteristic1 = Characteristics1[0];
 
                 // The handler is attached before updates start so that the first notification is
                 // not lost.
-                device1.ValueUpdated -= UpdatingValue1;
-                device1.ValueUpdated += UpdatingValue1;
-                await device1.StartUpdatesAsync();
+                characteristic1.ValueUpdated -= UpdatingValue1;
+                characteristic1.ValueUpdated += UpdatingValue1;
+                await characteristic1.StartUpdatesAsync();
 
                 Balken1_Status = 3;
                 imgStatus1.Source = "Status3.png";
@@ -424,11 +424,11 @@ namespace ble
 
                 var characteristics2 = await Services2[3].GetCharacteristicsAsync();
                 Characteristics2 = (IList<ICharacteristic>)characteristics2;
-                var device2 = Characteristics2[0];
+                var characteristic2 = Characteristics2[0];
 
-                device2.ValueUpdated -= UpdatingValue2;
-                device2.ValueUpdated += UpdatingValue2;
-                await device2.StartUpdatesAsync();
+                characteristic2.ValueUpdated -= UpdatingValue2;
+                characteristic2.ValueUpdated += UpdatingValue2;
+                await characteristic2.StartUpdatesAsync();
 
                 Balken2_Status = 3;
                 imgStatus2.Source = "Status3.png";
@@ -516,14 +516,14 @@ namespace ble
                 {
                     int startpoint = Balken1_Bufferstring.IndexOf("W");
                     int endpoint = Balken1_Bufferstring.IndexOf("V");
-                    int iIndex = Balken1_Bufferstring.IndexOf(".");
+                    int decimalpoint = Balken1_Bufferstring.IndexOf(".");
 
                     // The weight is the text between W and the point plus the digits between the
                     // point and V, so the point is dropped. Example: "W123.4V3" gives "1234",
                     // which is 123.4 kg after dividing by 10. A leading minus stays in. The
                     // condition above passes only W before the point, the point before V and a
                     // character after V, so a message split over notifications is passed over.
-                    Balken1_Gewichtstring = Balken1_Bufferstring.Substring(startpoint + 1, iIndex - startpoint - 1) + Balken1_Bufferstring.Substring(iIndex + 1, endpoint - iIndex - 1);
+                    Balken1_Gewichtstring = Balken1_Bufferstring.Substring(startpoint + 1, decimalpoint - startpoint - 1) + Balken1_Bufferstring.Substring(decimalpoint + 1, endpoint - decimalpoint - 1);
 
                     if (Nullsetzen_Aktiv == false  && Kalibrieren_Aktiv == false)
                     {
@@ -587,9 +587,9 @@ namespace ble
                 {
                     int startpoint = Balken2_Bufferstring.IndexOf("W");
                     int endpoint = Balken2_Bufferstring.IndexOf("V");
-                    int iIndex = Balken2_Bufferstring.IndexOf(".");
+                    int decimalpoint = Balken2_Bufferstring.IndexOf(".");
 
-                    Balken2_Gewichtstring = Balken2_Bufferstring.Substring(startpoint + 1, iIndex - startpoint - 1) + Balken2_Bufferstring.Substring(iIndex + 1, endpoint - iIndex - 1);
+                    Balken2_Gewichtstring = Balken2_Bufferstring.Substring(startpoint + 1, decimalpoint - startpoint - 1) + Balken2_Bufferstring.Substring(decimalpoint + 1, endpoint - decimalpoint - 1);
 
                     if (Nullsetzen_Aktiv == false && Kalibrieren_Aktiv == false)
                     {

@@ -9,16 +9,12 @@ namespace ble
     public partial class App : Application
     {
 
-        /// <summary>
-        /// The float literal widens exactly to double, giving 1.0.
-        /// </summary>
-        public static double Global_Version_Nummer = 1.0f;
+        public static double Global_Version_Nummer = 1.0;
         public  static string Global_Version_Name = "Standard";
         public static string Global_Version_Datum = "1.03.2022";
 
         /// <summary>
-        /// Static state shared by all pages; this class never resets it, so sums start at zero per
-        /// launch.
+        /// Static state shared by all pages. MainPage loads the sums from Preferences at start.
         /// </summary>
         public static double Global_SummeGewicht;
 
